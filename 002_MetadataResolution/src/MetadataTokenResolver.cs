@@ -30,6 +30,11 @@ namespace MetadataResolution
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
+    internal static void fTjhofHvu0MrvmkpX8K(object instance)
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
     static MetadataTokenResolver()
     {
       // The static constructor runs before any static member is used, so tokens always resolve
