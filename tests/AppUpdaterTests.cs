@@ -86,6 +86,10 @@ namespace AutoUpdate.Tests
 				Assert.Equal(2, updater.CheckForUpdate(server, local, out list));
 				Assert.Equal(new[] { "b.dll", "2.0/b.dll", null }, (string[])list[0]);
 				Assert.Equal(new[] { "new.dll", "1.0/new.dll", null }, (string[])list[1]);
+				File.WriteAllText(local, Manifest("http://127.0.0.1:8765/", "a.dll", "1.9/a.dll", "b.dll", "10/b.dll"));
+				File.WriteAllText(server, Manifest("http://127.0.0.1:8765/", "a.dll", "1.10/a.dll", "b.dll", "9/b.dll"));
+				Assert.Equal(1, updater.CheckForUpdate(server, local, out list));
+				Assert.Equal(new[] { "a.dll", "1.10/a.dll", null }, (string[])list[0]);
 				Assert.Equal(-1, updater.CheckForUpdate(server, Path.Combine(folder, "none.xml"), out list));
 				Assert.Equal(-1, updater.CheckForUpdate(Path.Combine(folder, "none.xml"), local, out list));
 			}
@@ -96,13 +100,28 @@ namespace AutoUpdate.Tests
 		{
 			string url = FreeUrl();
 			string folder = Path.Combine(TempFolder(), "down");
+			string file = Path.Combine(folder, "appxmlfile.xml");
 			using (Serve(url, ServerManifest))
 			using (AppUpdater updater = new AppUpdater())
 			{
 				updater.UpdaterUrl = url + "appxmlfile.xml";
 				updater.DownAutoUpdateFile(folder);
+				Assert.Equal(ServerManifest, File.ReadAllText(file));
+				// Each check must release its connection, or later ones stall.
+				int saved = 0;
+				Thread repeat = new Thread(() =>
+				{
+					for (int i = 0; i < 4; i++)
+					{
+						File.Delete(file);
+						updater.DownAutoUpdateFile(folder);
+						saved += File.Exists(file) ? 1 : 0;
+					}
+				}) { IsBackground = true };
+				repeat.Start();
+				Assert.True(repeat.Join(TimeSpan.FromSeconds(20)));
+				Assert.Equal(4, saved);
 			}
-			Assert.Equal(ServerManifest, File.ReadAllText(Path.Combine(folder, "appxmlfile.xml")));
 		}
 
 		[Fact]
@@ -132,7 +151,7 @@ namespace AutoUpdate.Tests
 				File.Copy(Path.Combine(built, file), Path.Combine(folder, file));
 			}
 			string manifest = File.ReadAllText(Path.Combine(built, "appxmlfile.xml"));
-			File.WriteAllText(Path.Combine(folder, "appxmlfile.xml"), manifest.Replace("http://127.0.0.1:8765/", url));
+			File.WriteAllText(Path.Combine(folder, "appxmlfile.xml"), manifest.Replace("http://127.0.0.1:8765/", url).Replace("1.0/AutoUpdate.dll", "1.9/AutoUpdate.dll"));
 			ProcessStartInfo start = new ProcessStartInfo("mono", "UpdateCheck.exe");
 			start.WorkingDirectory = folder;
 			start.UseShellExecute = false;
@@ -140,14 +159,14 @@ namespace AutoUpdate.Tests
 			start.EnvironmentVariables["APPDATA"] = Path.Combine(folder, "appdata");
 			start.EnvironmentVariables["MONO_IOMAP"] = "all";
 			string output;
-			using (Serve(url, Manifest(url, "UpdateCheck.exe", "1.1/UpdateCheck.exe", "AutoUpdate.dll", "1.0/AutoUpdate.dll", "readme.txt", "1.1/readme.txt")))
+			using (Serve(url, Manifest(url, "UpdateCheck.exe", "1.1/UpdateCheck.exe", "AutoUpdate.dll", "1.10/AutoUpdate.dll", "readme.txt", "1.1/readme.txt")))
 			using (Process process = Process.Start(start))
 			{
 				output = process.StandardOutput.ReadToEnd();
 				process.WaitForExit();
 				Assert.Equal(0, process.ExitCode);
 			}
-			Assert.Equal("2", output.Trim());
+			Assert.Equal("3", output.Trim());
 			Assert.True(File.Exists(Path.Combine(folder, "appdata", "UpdateCheck.exe", "clusterupdate", "appxmlfile.xml")));
 		}
 	}

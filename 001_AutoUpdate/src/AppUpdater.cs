@@ -4,6 +4,7 @@ using System.Collections;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Windows.Forms;
 
@@ -150,7 +151,7 @@ namespace AutoUpdate
 
                     if (findindex > -1)
                     {
-                        bfind = ServerPath.CompareTo(localList[findindex + 1].ToString()) > 0;
+                        bfind = PadVersion(ServerPath).CompareTo(PadVersion(localList[findindex + 1].ToString())) > 0;
 
                         if (bfind)
                         {
@@ -237,7 +238,7 @@ namespace AutoUpdate
 				{
 					if(indexcount>-1)
 					{
-						mag=string.Compare(path2,locallist[indexcount+1].ToString())>0;
+						mag=string.Compare(PadVersion(path2),PadVersion(locallist[indexcount+1].ToString()))>0;
 
 						if(mag)
 						{
@@ -250,6 +251,14 @@ namespace AutoUpdate
 			}
 
 			return index;
+		}
+
+		/// <summary>
+		/// 版本路径中的数字补零到同一长度，使版本按数值比较
+		/// </summary>
+		private static string PadVersion(string path)
+		{
+			return Regex.Replace(path, @"\d+", m => m.Value.PadLeft(20, '0'));
 		}
 
 		public void DownAutoUpdateFile(string downpath)
@@ -268,6 +277,7 @@ namespace AutoUpdate
                 System.Net.WebResponse myWebResponse1 = myWebRequest1.GetResponse();
 
                 bool bol1 = (myWebResponse1.ContentLength > 0);
+                myWebResponse1.Close();
 
                 if (bol1)
                 {
