@@ -26,11 +26,11 @@ namespace MetadataResolution
     [MethodImpl(MethodImplOptions.NoInlining)]
     public MetadataTokenResolver()
     {
-      fTjhofHvu0MrvmkpX8K(this);
+      InitializeInstance(this);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    internal static void fTjhofHvu0MrvmkpX8K(object instance)
+    internal static void InitializeInstance(object instance)
     {
     }
 
