@@ -195,7 +195,7 @@ namespace AutoUpdate
 
 			string updatexml;
 			updatexml = Environment.GetEnvironmentVariable("APPDATA") + "\\" + localxFile.FindNode("/files/descendant::attr").Attributes["value"].Value + "\\clusterupdate";
-			this.UpdaterUrl = (string)(localxFile.GetNodeValue("/files/UpdateUrl") + "appxmlfile.xml");
+			this.UpdaterUrl = localxFile.GetNodeValue("/files/UpdateUrl") + "appxmlfile.xml";
 			this.DownAutoUpdateFile(updatexml);
 			updatexml = updatexml +"\\appxmlfile.xml";
 
