@@ -205,49 +205,49 @@ namespace AutoUpdate
 			}
 
 			xfile = new XmlFiles(updatexml);
-			XmlNodeList list=xfile.GetNodeList("/files/descendant::attr");
-			XmlNodeList templist=localxFile.GetNodeList("/files/descendant::attr");
+			XmlNodeList serverAttr=xfile.GetNodeList("/files/descendant::attr");
+			XmlNodeList localAttr=localxFile.GetNodeList("/files/descendant::attr");
 
 			int    index=0;
-			bool    mag=false;
-			string path1=null;
-			string path2=null;
+			bool    needUpdate=false;
+			string serverValue=null;
+			string serverPath=null;
 			ArrayList locallist=null;
-			int temp=0;
-			while(temp<list.Count)
+			int serverIndex=0;
+			while(serverIndex<serverAttr.Count)
 			{
-				path1=list.Item(temp).Attributes["value"].Value.Trim();
-				path2=list.Item(temp).Attributes["realpath"].Value.Trim();
+				serverValue=serverAttr.Item(serverIndex).Attributes["value"].Value.Trim();
+				serverPath=serverAttr.Item(serverIndex).Attributes["realpath"].Value.Trim();
 
 				locallist=new ArrayList();
 				int templocalindex=0;
-				while(templocalindex<templist.Count)
+				while(templocalindex<localAttr.Count)
 				{
-					locallist.Add(templist.Item(templocalindex).Attributes["value"].Value.Trim());
-					locallist.Add(templist.Item(templocalindex).Attributes["realpath"].Value.Trim());
+					locallist.Add(localAttr.Item(templocalindex).Attributes["value"].Value.Trim());
+					locallist.Add(localAttr.Item(templocalindex).Attributes["realpath"].Value.Trim());
 					templocalindex++;
 				}
 
-				int indexcount=locallist.IndexOf(path1);
-				mag=indexcount==-1;
+				int findIndex=locallist.IndexOf(serverValue);
+				needUpdate=findIndex==-1;
 
-				if(mag)
+				if(needUpdate)
 				{
 					index++;
 				}else
 				{
-					if(indexcount>-1)
+					if(findIndex>-1)
 					{
-						mag=string.Compare(PadVersion(path2),PadVersion(locallist[indexcount+1].ToString()))>0;
+						needUpdate=string.Compare(PadVersion(serverPath),PadVersion(locallist[findIndex+1].ToString()))>0;
 
-						if(mag)
+						if(needUpdate)
 						{
 							index++;
 						}
 					}
 				}
 
-				temp++;
+				serverIndex++;
 			}
 
 			return index;
