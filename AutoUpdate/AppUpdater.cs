@@ -276,10 +276,10 @@ namespace AutoUpdate
 
                 System.Net.WebResponse myWebResponse1 = myWebRequest1.GetResponse();
 
-                bool bol1 = (myWebResponse1.ContentLength > 0);
+                bool hasContent = (myWebResponse1.ContentLength > 0);
                 myWebResponse1.Close();
 
-                if (bol1)
+                if (hasContent)
                 {
                     try
                     {
